@@ -138,10 +138,8 @@ namespace ZalraRio.Tests
         {
             using (TestGame game = new TestGame())
             {
-                string folder = Path.Combine(game.ConfigFolder, "ZalraRio-translation");
-                Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, "English.json"), "{\"KEY_Use\": \"E\"}");
-                File.WriteAllText(Path.Combine(folder, "German.json"), "{\"KEY_Use\": \"Benutzen\", \"piece_bridge\": \"Zugbrücke\"}");
+                game.WriteTranslation("English", "{\"KEY_Use\": \"E\"}");
+                game.WriteTranslation("German", "{\"KEY_Use\": \"Benutzen\", \"piece_bridge\": \"Zugbrücke\"}");
                 game.Started("German");
 
                 Assert.Equal("Benutzen", BrivovelTranslator.getLanguage("german")["KEY_Use"]);
@@ -155,8 +153,8 @@ namespace ZalraRio.Tests
             using (TestGame game = new TestGame())
             {
                 game.Started();
-                GameObject placed = UnityEngine.Object.Instantiate(game.Prefab("bridge_end_bal"), Vector3.zero, Quaternion.identity);
-                BrivovelDrawBridge bridge = placed.GetComponent<BrivovelDrawBridge>();
+                BrivovelDrawBridge bridge = game.PlaceBridge(Vector3.zero);
+                GameObject placed = bridge.gameObject;
                 Player player = new GameObject("Player").AddComponent<Player>();
                 Assert.Contains("$KEY_Use</b></color>] Open", bridge.GetHoverText());
 

@@ -44,6 +44,19 @@ namespace ZalraRio.Tests
 
         public GameObject Prefab(string name) { return World.Scene.GetPrefab(name); }
 
+        public void WriteTranslation(string language, string json)
+        {
+            string folder = Path.Combine(ConfigFolder, "ZalraRio-translation");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, language + ".json"), json);
+        }
+
+        /// <summary>Places bridge_end_bal as the game places a piece.</summary>
+        public BrivovelDrawBridge PlaceBridge(Vector3 position)
+        {
+            return UnityEngine.Object.Instantiate(Prefab("bridge_end_bal"), position, Quaternion.identity).GetComponent<BrivovelDrawBridge>();
+        }
+
         /// <summary>A game prefab the test adds to the scene before it wakes.</summary>
         public GameObject AddScenePrefab(string name)
         {
