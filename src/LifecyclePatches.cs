@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 
 namespace ZalraRio
@@ -34,9 +35,9 @@ namespace ZalraRio
     {
         private static void Postfix(Localization __instance, string language)
         {
-            System.Collections.Generic.Dictionary<string, string> words = BrivovelTranslator.getLanguage(language);
+            Dictionary<string, string> words = BrivovelTranslator.getLanguage(language);
             if (words == null) return;
-            foreach (System.Collections.Generic.KeyValuePair<string, string> word in words) __instance.AddWord(word.Key, word.Value);
+            foreach (KeyValuePair<string, string> word in words) __instance.AddWord(word.Key, word.Value);
         }
     }
 }
