@@ -42,7 +42,6 @@ namespace ZalraRio.Example
         public AudioMan Audio;
         public ZNet Net;
         public GameObject PluginObject;
-        public BaseUnityPlugin Plugin;
 
         private readonly Transform _prefabRoot;
 
@@ -132,8 +131,7 @@ namespace ZalraRio.Example
                 if (metadata == null || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                 PluginInfo info = new PluginInfo { Metadata = metadata };
                 Chainloader.PluginInfos[metadata.GUID] = info;
-                Plugin = (BaseUnityPlugin)PluginObject.AddComponent(type);
-                info.Instance = Plugin;
+                info.Instance = (BaseUnityPlugin)PluginObject.AddComponent(type);
             }
         }
 

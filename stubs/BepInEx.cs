@@ -40,12 +40,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public static class Paths
@@ -68,12 +63,10 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -106,11 +99,11 @@ namespace BepInEx.Logging
     /// <summary>Prints each line as "[Level:Name] message" to the console.</summary>
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string m_sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { m_sourceName = sourceName; }
 
-        public void Log(LogLevel level, object data) { Console.WriteLine("[" + level + ":" + SourceName + "] " + data); }
+        public void Log(LogLevel level, object data) { Console.WriteLine("[" + level + ":" + m_sourceName + "] " + data); }
     }
 }
 
@@ -118,19 +111,8 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T defaultValue, string description, T value)
-        {
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
-            Description = description;
-            Value = value;
-        }
+        internal ConfigEntry(T value) { Value = value; }
 
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
-        public string Description { get; }
         public T Value { get; set; }
     }
 
@@ -169,7 +151,7 @@ namespace BepInEx.Configuration
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(m_path)));
                 File.AppendAllText(m_path, "[" + section + "]\n\n## " + description + "\n# Setting type: " + typeof(T).Name + "\n# Default value: " + shown + "\n" + key + " = " + shown + "\n\n", new UTF8Encoding(false));
             }
-            return new ConfigEntry<T>(section, key, defaultValue, description, value);
+            return new ConfigEntry<T>(value);
         }
     }
 }

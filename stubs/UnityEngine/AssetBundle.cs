@@ -89,8 +89,9 @@ namespace UnityEngine
             {
                 string[] pair = tokens[i].Split('=');
                 Vector4 value = ParseVector(pair[1]);
-                if (material.shader.GetPropertyType(material.shader.FindProperty(pair[0])) == ShaderPropertyType.Color) material.SetColor(pair[0], value);
-                else if (material.shader.GetPropertyType(material.shader.FindProperty(pair[0])) == ShaderPropertyType.Vector) material.SetVector(pair[0], value);
+                ShaderPropertyType type = material.shader.GetPropertyType(material.shader.FindProperty(pair[0]));
+                if (type == ShaderPropertyType.Color) material.SetColor(pair[0], value);
+                else if (type == ShaderPropertyType.Vector) material.SetVector(pair[0], value);
                 else material.SetFloat(pair[0], value.x);
             }
             m_objectsByName[material.name] = material;

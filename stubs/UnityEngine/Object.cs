@@ -334,15 +334,11 @@ namespace UnityEngine
             set { SetParent(value); }
         }
 
-        public int childCount { get { return m_children.Count; } }
-
         /// <summary>As in Unity, a Transform goes only with its GameObject.</summary>
         internal override void OnDestroyObject()
         {
             if (m_gameObject.m_destroying) base.OnDestroyObject();
         }
-
-        public Transform GetChild(int index) { return m_children[index]; }
 
         public void SetParent(Transform parent)
         {
