@@ -21,6 +21,7 @@ namespace ZalraRio
         internal const string BuildPieceAssetRoot = "assets/custom/zalrario/pieces/";
 
         private static AssetBundle _bundle;
+        private static Stream _bundleStream;
 
         private static readonly string[] OtherPrefabNames = new string[]
         {
@@ -243,21 +244,23 @@ namespace ZalraRio
                 return null;
             }
 
-            using (Stream s = asm.GetManifestResourceStream(chosen))
+            Stream s = asm.GetManifestResourceStream(chosen);
+            if (s == null)
             {
-                if (s == null)
-                {
-                    ModLog.Error("Could not open embedded AssetBundle resource: " + chosen);
-                    return null;
-                }
-
-                AssetBundle bundle = AssetBundle.LoadFromStream(s);
-                if (bundle == null)
-                {
-                    ModLog.Error("AssetBundle.LoadFromStream returned null for: " + chosen);
-                }
-                return bundle;
+                ModLog.Error("Could not open embedded AssetBundle resource: " + chosen);
+                return null;
             }
+
+            AssetBundle bundle = AssetBundle.LoadFromStream(s);
+            if (bundle == null)
+            {
+                ModLog.Error("AssetBundle.LoadFromStream returned null for: " + chosen);
+                s.Dispose();
+                return null;
+            }
+            // The bundle reads its assets from this stream, so it stays open as long as the bundle.
+            _bundleStream = s;
+            return bundle;
         }
     }
 

@@ -90,7 +90,7 @@ namespace ZalraRio
                         continue;
                     }
 
-                    ModLog.Error("Required Harmony patch failed: " + type.FullName + "\\n" + exception);
+                    ModLog.Error("Required Harmony patch failed: " + type.FullName + "\n" + exception);
                     // A required patch failing aborts startup. Awake's catch then unpatches
                     // whatever was already applied.
                     throw new System.InvalidOperationException("Harmony patch failed: " + type.FullName, exception);

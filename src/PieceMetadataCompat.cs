@@ -205,11 +205,11 @@ internal static class PieceMetadataCompat
                 return Piece.UsageTagFlags.Building;
             case Piece.PieceCategory.Furniture:
                 return Piece.UsageTagFlags.Furniture;
-            case Piece.PieceCategory.Food:
+            case Piece.PieceCategory.Feasts:
                 return Piece.UsageTagFlags.FeastBuff;
-            case Piece.PieceCategory.Meads:
+            case Piece.PieceCategory.Food:
                 return Piece.UsageTagFlags.FoodBuff;
-            case Piece.PieceCategory.Max:
+            case Piece.PieceCategory.Meads:
                 return Piece.UsageTagFlags.MeadBuff;
             case Piece.PieceCategory.Misc:
                 return Piece.UsageTagFlags.Misc;

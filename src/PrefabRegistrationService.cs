@@ -51,7 +51,7 @@ namespace ZalraRio
                 {
                     // The same instance already in the scene counts as owned again. A different
                     // prefab with the same name is left in place and not treated as owned.
-                    if (ReferenceEquals(existing, prefab) && ownedRegistered != null) ownedRegistered.Add(prefab);
+                    if (ReferenceEquals(existing, prefab)) { if (ownedRegistered != null) ownedRegistered.Add(prefab); }
                     else ModLog.WarningOnce("prefab-name-conflict:" + prefab.name, "Prefab ID conflict for '" + prefab.name + "'. Existing game/mod prefab is preserved; Constructions will not edit it as owned content.");
                     continue;
                 }

@@ -88,9 +88,10 @@ public class Piece : MonoBehaviour
         BuildingWorkbench = 2,
         BuildingStonecutter = 3,
         Furniture = 4,
-        Food = 5,
-        Meads = 6,
-        Max = 7
+        Feasts = 5,
+        Food = 6,
+        Meads = 7,
+        Max = 8
     }
 
     [Flags]

@@ -83,6 +83,9 @@ namespace ZalraRio.Tests
                 Piece stair = game.Prefab("stone_stair_railing_bal").GetComponent<Piece>();
                 Assert.Same(game.Prefab("piece_stonecutter").GetComponent<CraftingStation>(), stair.m_craftingStation);
                 Assert.Equal(Piece.PieceCategory.BuildingStonecutter, stair.m_category);
+                Piece cheese = game.Prefab("CheeseBlock_bal").GetComponent<Piece>();
+                Assert.Equal(Piece.PieceCategory.Meads, cheese.m_category);
+                Assert.Equal(Piece.UsageTagFlags.FoodBuff | Piece.UsageTagFlags.MeadBuff, cheese.m_usage);
                 Assert.Contains("Build-piece configuration finished: configured=" + BuildPieceList.buildPieces.Length + ", failed=0.", game.Log);
             }
         }

@@ -6,7 +6,8 @@
 //   prefab <asset path> <Component> <child>/<Component> <Component>.<field>=<value> ...
 // A value is a number (or x,y,z,w), true/false, an enum member or text; @name is a material or
 // prefab of the same bundle (@a,@b a list, which also fills an EffectList); a Transform field
-// takes a child object's name, made under the prefab. A prefab's name is its file name.
+// takes a child object's name, made under the prefab. A prefab's name is its file name. As in Unity,
+// the stream a bundle is loaded from backs it: LoadAsset fails once that stream is closed.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,15 +23,16 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, GameObject> m_prefabsByPath = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Object> m_objectsByName = new Dictionary<string, Object>(StringComparer.Ordinal);
+        private Stream m_stream;
 
         /// <summary>Null, with an error logged, when the stream is not a readable bundle.</summary>
         public static AssetBundle LoadFromStream(Stream stream)
         {
-            AssetBundle bundle = new AssetBundle();
+            AssetBundle bundle = new AssetBundle { m_stream = stream };
             try
             {
                 List<string[]> prefabLines = new List<string[]>();
-                using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+                using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, false, 1024, true))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
@@ -66,6 +68,7 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object
         {
+            if (!m_stream.CanRead) throw new ObjectDisposedException("AssetBundle stream", "The stream this bundle was loaded from is closed.");
             return m_prefabsByPath.TryGetValue(name, out GameObject prefab) ? prefab as T : null;
         }
 
