@@ -21,7 +21,6 @@ namespace ZalraRio
         internal const string BuildPieceAssetRoot = "assets/custom/zalrario/pieces/";
 
         private static AssetBundle _bundle;
-        private static Stream _bundleStream;
 
         private static readonly string[] OtherPrefabNames = new string[]
         {
@@ -258,8 +257,7 @@ namespace ZalraRio
                 s.Dispose();
                 return null;
             }
-            // The bundle reads its assets from this stream, so it stays open as long as the bundle.
-            _bundleStream = s;
+            // The bundle reads its assets from this stream, so it is left open for the bundle.
             return bundle;
         }
     }
