@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using LitJson2;
+using LitJson;
 
 namespace ZalraRio
 {
