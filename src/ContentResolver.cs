@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace ZalraRio
@@ -6,10 +7,10 @@ namespace ZalraRio
     internal static class ContentResolver
     {
         private static ObjectDB _db;
-        private static System.Collections.Generic.List<UnityEngine.GameObject> _items;
+        private static List<GameObject> _items;
         private static int _itemCount = -1;
-        private static readonly System.Collections.Generic.Dictionary<string, UnityEngine.GameObject> ItemIndex =
-            new System.Collections.Generic.Dictionary<string, UnityEngine.GameObject>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, GameObject> ItemIndex =
+            new Dictionary<string, GameObject>(StringComparer.Ordinal);
 
         internal static void PrepareObjectDb(ObjectDB db, bool force = false)
         {

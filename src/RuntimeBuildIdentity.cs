@@ -15,7 +15,7 @@ namespace ZalraRio
         {
             Assembly assembly = typeof(Launch).Assembly;
             Version version = assembly.GetName().Version;
-            return "ZalraRio " + ZalraRio.Launch.PluginVersion + " | assembly=" + (version != null ? version.ToString() : "unknown") + " | mvid=" + assembly.ManifestModule.ModuleVersionId.ToString("D") + " | BAO=" + BaoCompatibilityService.Describe();
+            return "ZalraRio " + Launch.PluginVersion + " | assembly=" + (version != null ? version.ToString() : "unknown") + " | mvid=" + assembly.ManifestModule.ModuleVersionId.ToString("D") + " | BAO=" + BaoCompatibilityService.Describe();
         }
 
         internal static void WriteDiagnosticStamp()
