@@ -2289,10 +2289,10 @@ public static class ShaderReplacment
             {
                 long score = 0;
 
-                score += (long)LiveRendererReferenceCount * 1000000000L;
-                score += (long)MaterialReferenceCount * 1000000L;
-                score += (long)PropertyCount * 100L;
-                score += (long)PassCount * 10L;
+                score += LiveRendererReferenceCount * 1000000000L;
+                score += MaterialReferenceCount * 1000000L;
+                score += PropertyCount * 100L;
+                score += PassCount * 10L;
 
                 if (ReturnedByShaderFind)
                     score += 1L;
