@@ -123,7 +123,7 @@ internal static class BuildPieceTableService
       item.m_itemData.m_shared.m_buildPieces = table;
   }
 
-  private static PieceTable GetPieceTable(GameObject tool)
+  internal static PieceTable GetPieceTable(GameObject tool)
   {
     ItemDrop item = tool != null ? tool.GetComponent<ItemDrop>() : null;
     return item != null && item.m_itemData != null && item.m_itemData.m_shared != null

@@ -36,9 +36,7 @@ namespace ZalraRio
         /// </summary>
         internal static void InitializeFromObjectDb(ObjectDB db)
         {
-            GameObject hammer = db != null ? db.GetItemPrefab("Hammer") : null;
-            ItemDrop item = hammer != null ? hammer.GetComponent<ItemDrop>() : null;
-            PieceTable table = item != null && item.m_itemData != null && item.m_itemData.m_shared != null ? item.m_itemData.m_shared.m_buildPieces : null;
+            PieceTable table = BuildPieceTableService.GetPieceTable(db != null ? db.GetItemPrefab("Hammer") : null);
             if (table != null) setupTables(table.m_pieces);
         }
 
